@@ -1,7 +1,6 @@
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using Zorro.Core;
 
 namespace CampfireHaven;
 
