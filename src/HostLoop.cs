@@ -19,9 +19,7 @@ internal sealed class HostLoop : MonoBehaviour
 
     private readonly HashSet<Character> _hungerCovered = new();
 
-    private readonly HashSet<Character> _warmthCovered = new();
-
-    private float _warmthPerSecond;
+    private readonly Dictionary<Character, float> _warmthCovered = new();
 
     private float _nextTick;
 
@@ -234,7 +232,6 @@ internal sealed class HostLoop : MonoBehaviour
         var warm = PluginConfig.ProtectFromCold.Value;
         _hungerCovered.Clear();
         _warmthCovered.Clear();
-        _warmthPerSecond = 0f;
         CampfireContext? localProtector = null;
         _localInProtection = false;
         _localInWarmth = false;
@@ -325,7 +322,7 @@ internal sealed class HostLoop : MonoBehaviour
                     {
                         _localInWarmth = true;
                         // When several campfires overlap, the last one that matches sets the rate,
-                        // which is not added up. The same goes for _warmthPerSecond.
+                        // which is not added up. The same goes for each remote player.
                         _localWarmthPerSecond = context.WarmthPerSecond;
                     }
                     LogLocalTransition(campfire, context, inHunger, inWarmth,
@@ -339,10 +336,8 @@ internal sealed class HostLoop : MonoBehaviour
                     }
                     if (inWarmth)
                     {
-                        _warmthCovered.Add(other);
-                        // This is a single value shared by every remote player, so they all get
-                        // the rate of the last campfire that matched anyone.
-                        _warmthPerSecond = context.WarmthPerSecond;
+                        // Each remote player gets the rate of the last campfire that covers it.
+                        _warmthCovered[other] = context.WarmthPerSecond;
                     }
                 }
             }
@@ -390,9 +385,9 @@ internal sealed class HostLoop : MonoBehaviour
                 continue;
             }
             CampfireProtection.HoldRemoteHunger(character, _hungerCovered.Contains(character));
-            if (_warmthCovered.Contains(character))
+            if (_warmthCovered.TryGetValue(character, out var warmthPerSecond))
             {
-                CampfireProtection.WarmRemote(character, _warmthPerSecond, deltaTime);
+                CampfireProtection.WarmRemote(character, warmthPerSecond, deltaTime);
             }
         }
     }

@@ -37,4 +37,22 @@ public sealed class JobTests : PluginTest
         Assert.True(scene["Me"].refs.afflictions.canGetHungry);
         Assert.Equal(0.32f, Hunger(scene["Me"]), 3);
     }
+
+    [Fact]
+    public void Warmth_CoolsEachPlayerAtTheRateOfItsOwnCampfire()
+    {
+        var scene = Start("""
+            network host
+            campfire A 0 0 0 12 warmth -0.2 3 1
+            campfire B 100 0 0 12 warmth -0.5 3 1
+            player Me 1 0 0 0 2 0 local
+            player Ra 1 0 0 0 2 0
+            player Rb 101 0 0 0 2 0
+            """);
+        scene.Play(2);
+        var fallA = 2 - Cold(scene["Ra"]);
+        Assert.True(fallA > 0);
+        Assert.Equal(fallA, 2 - Cold(scene["Me"]), 4);
+        Assert.Equal(2.5f * fallA, 2 - Cold(scene["Rb"]), 4);
+    }
 }
