@@ -140,12 +140,12 @@ namespace BepInEx.Logging
     /// </summary>
     public sealed class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
 
@@ -153,7 +153,7 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data)
         {
-            Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+            Console.WriteLine($"[{level,-7}:{_sourceName}] {data}");
         }
     }
 }

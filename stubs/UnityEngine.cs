@@ -104,14 +104,14 @@ public sealed class GameObject : Object
 
     public Transform transform { get; }
 
-    public bool activeSelf { get; private set; } = true;
+    private bool _activeSelf = true;
 
     public bool activeInHierarchy =>
-        activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
     public void SetActive(bool value)
     {
-        activeSelf = value;
+        _activeSelf = value;
     }
 
     public T AddComponent<T>() where T : Component
@@ -175,11 +175,7 @@ public class Component : Object
         gameObject.GetComponentsInChildren<T>(includeInactive);
 }
 
-public class Behaviour : Component
-{
-}
-
-public class MonoBehaviour : Behaviour
+public class MonoBehaviour : Component
 {
 }
 
@@ -255,8 +251,6 @@ public static class Application
 /// </summary>
 public static class Engine
 {
-    private static readonly Dictionary<(Type, string), MethodInfo?> s_Methods = new();
-
     /// <summary>
     /// Moves time on by one frame and calls Update on every live behaviour whose object is active.
     /// </summary>
@@ -288,12 +282,7 @@ public static class Engine
 
     internal static void Call(object target, string method, params object[] arguments)
     {
-        var type = target.GetType();
-        if (!s_Methods.TryGetValue((type, method), out var info))
-        {
-            info = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            s_Methods[(type, method)] = info;
-        }
+        var info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         info?.Invoke(target, BindingFlags.DoNotWrapExceptions, null, arguments, null);
     }
 }
