@@ -67,9 +67,10 @@ public sealed class Scene
         var frames = (int)Math.Round(seconds / FrameSeconds);
         for (var i = 0; i < frames; i++)
         {
-            foreach (var move in _moves.Where(m => m.At <= _elapsed + FrameSeconds / 2))
+            foreach (var move in _moves.Where(m => m.At <= _elapsed + FrameSeconds / 2).OrderBy(m => m.At).ToList())
             {
                 move.Who.transform.position = move.To;
+                _moves.Remove(move);
             }
             Engine.Step(FrameSeconds);
             _elapsed += FrameSeconds;
