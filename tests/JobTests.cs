@@ -134,20 +134,23 @@ public sealed class JobTests : PluginTest
         Assert.Single(Log.Split('\n', StringSplitOptions.RemoveEmptyEntries));
     }
 
-    [Fact]
-    public void Diagnostics_WithDebugLogReportRegistrationAuraChangesAndState()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Diagnostics_DebugLogAddsRegistrationAuraChangesAndState(bool debugLog)
     {
         var scene = Start("""
             network offline
             campfire A 0 0 0 12
             player Me 1 0 0 0.3 0 0.01 local
             move 1 Me 50 0 0
-            """, "[General]\nDebugLog = true");
-        scene.Play(2);
-        Assert.Contains("已登记 A", Log);
-        Assert.Contains("进入 A 防饥饿范围", Log);
-        Assert.Contains("离开 A 防饥饿范围", Log);
-        Assert.Contains("[状态] 角色=单机", Log);
+            """, "[General]\nDebugLog = " + debugLog);
+        scene.Play(35);
         Assert.Contains("本地玩家已进入未点燃篝火的保护范围", Log);
+        Assert.Equal(debugLog, Log.Contains("已登记 A"));
+        Assert.Equal(debugLog, Log.Contains("进入 A 防饥饿范围"));
+        Assert.Equal(debugLog, Log.Contains("离开 A 防饥饿范围"));
+        Assert.Equal(debugLog, Log.Contains("[状态]"));
+        Assert.Equal(debugLog, Log.Contains("[状态] 角色=单机"));
     }
 }

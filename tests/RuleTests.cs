@@ -230,22 +230,3 @@ public sealed class SettingRules : PluginTest
         Assert.True(scene["G"] != null);
     }
 }
-
-public sealed class DiagnosticsRules : PluginTest
-{
-    [Fact]
-    public void WithoutDebugLogOnlyTheAlwaysLinesAppear()
-    {
-        var scene = Start("""
-            network offline
-            campfire A 0 0 0 12
-            player Me 1 0 0 0 0 0 local
-            move 1 Me 50 0 0
-            """);
-        scene.Play(35);
-        Assert.Contains("本地玩家已进入未点燃篝火的保护范围", Log);
-        Assert.DoesNotContain("已登记", Log);
-        Assert.DoesNotContain("防饥饿范围", Log);
-        Assert.DoesNotContain("[状态]", Log);
-    }
-}
