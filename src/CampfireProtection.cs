@@ -105,10 +105,12 @@ internal static class CampfireProtection
             s_Holds[character] = hold;
             return;
         }
-        hold.Mirror = current;
+        // Sends a negative change. With Anchor 0.30 and current 0.34 it pushes −0.04. While an
+        // earlier correction is still in flight, hunger stays above the value read after it was
+        // sent, so only the rise since then is pushed; once it lands, the rest of the way is.
+        StatusRelay.PushHunger(character, (current > hold.Mirror ? hold.Mirror : hold.Anchor) - current);
+        hold.Mirror = character.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger);
         s_Holds[character] = hold;
-        // Sends a negative change. With Anchor 0.30 and current 0.34 it pushes −0.04.
-        StatusRelay.PushHunger(character, hold.Anchor - current);
     }
 
     internal static void ForgetAllHolds()
