@@ -25,7 +25,7 @@ internal static class ModPresence
         }
         // The local copy is cleared straight away so HostHasMod reads as false at once if this
         // client is master.
-        var properties = (Hashtable?)me.CustomProperties;
+        var properties = me.CustomProperties;
         if (!inRoom || !active)
         {
             properties?.Remove(PropertyKey);
@@ -65,7 +65,7 @@ internal static class ModPresence
             {
                 return false;
             }
-            var properties = (Hashtable?)master.CustomProperties;
+            var properties = master.CustomProperties;
             return properties != null && properties.ContainsKey(PropertyKey);
         }
     }
