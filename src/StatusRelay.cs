@@ -8,12 +8,12 @@ internal static class StatusRelay
 {
     internal static void PushHunger(Character character, float delta)
     {
-        Push(character, 1, delta);
+        Push(character, (int)CharacterAfflictions.STATUSTYPE.Hunger, delta);
     }
 
     internal static void PushCold(Character character, float delta)
     {
-        Push(character, 2, delta);
+        Push(character, (int)CharacterAfflictions.STATUSTYPE.Cold, delta);
     }
 
     private static void Push(Character character, int statusIndex, float delta)
