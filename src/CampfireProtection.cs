@@ -10,8 +10,6 @@ namespace CampfireHaven;
 /// </summary>
 internal static class CampfireProtection
 {
-    private const float ColdQuantum = 0.025f;
-
     private const float EmitterTick = 0.5f;
 
     private static readonly Affliction_NoHunger s_Buff;
