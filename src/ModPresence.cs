@@ -9,7 +9,7 @@ namespace CampfireHaven;
 /// </summary>
 internal static class ModPresence
 {
-    private const string PropertyKey = "campfirehaven.host";
+    private const string PropertyKey = CampfireHavenPlugin.Guid;
 
     private const string PropertyValue = CampfireHavenPlugin.Version;
 
