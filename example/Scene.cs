@@ -111,7 +111,7 @@ public sealed class Scene
                 var master = PhotonNetwork.MasterClient;
                 if (words[1] == "yes" && master != null && master != PhotonNetwork.LocalPlayer)
                 {
-                    master.CustomProperties["campfirehaven.host"] = CampfireHavenPlugin.Version;
+                    master.CustomProperties[CampfireHavenPlugin.Guid] = CampfireHavenPlugin.Version;
                 }
                 break;
             case "campfire" when words.Length >= 6:
